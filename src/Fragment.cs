@@ -1,0 +1,31 @@
+/*
+ * Holds one theoretical fragment ion, with a label such as b3 or y2, the residues it covers and
+ * its mass, as produced by generateBAndYIonsList and matched by Mass against observed peaks.
+ */
+namespace RecalibrationLibrary
+{
+    public class Fragment
+    {
+        public string IonType { get; set; }
+        public string Sequence { get; set; }
+        public double Mass { get; set; }
+
+
+        public Fragment(string ionType, string sequence, double mass)
+        {
+            this.IonType = ionType;
+            this.Sequence = sequence;
+            this.Mass = mass;
+        }
+
+        /// <summary>
+        /// m/z value of the fragment for a given charge; charge states
+        /// are not supported, so -1 is returned
+        /// </summary>
+        public double getMassForChargeState(short charge)
+        {
+            return -1;
+        }
+
+    }
+}
