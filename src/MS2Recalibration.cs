@@ -144,8 +144,8 @@ namespace RecalibrationLibrary
                 // it.
                 matching[i] = new Peak(i % 2 == 0 ? double.NegativeInfinity : double.PositiveInfinity);
             }
-            // Search starts at slot 0 with the first candidate; the result holds one chosen
-            // candidate position per reporter, in candidate-list order.
+            // Search starts at slot 0 with the first candidate; the result holds a copy of one
+            // chosen candidate per reporter, in candidate-list order.
             matching = findBestMatching(theoreticalReporterDistances, reporterIonCandidates, matching, new Peak[reporterIonMasses.Count], 0, 0);
 
             double shift = 0;
@@ -177,10 +177,10 @@ namespace RecalibrationLibrary
             else
             {
                 double totalIntensityVal = 0;
-                //calculate weighted average intensity
+                //calculate intensity-weighted average offset
                 for (int i = 0; i < offsets.Length; i++)
                 {
-                    shift += offsets[i];
+                    shift += offsets[i] * matching[i].Intensity;
                     totalIntensityVal += matching[i].Intensity;
                 }
                 shift /= totalIntensityVal;
@@ -297,9 +297,9 @@ namespace RecalibrationLibrary
             // once; 6 candidates for 4 reporters give C(6, 4) = 15 complete matchings.
             for (int i = loopStart; i < reporterIonCandidates.Count; i++)
             {
-                // A new Peak built from the position only goes into the slot, so replacing it
+                // A copy of the candidate, intensity included, goes into the slot, so replacing it
                 // later does not alter entries already copied into bestMatching.
-                curMatching[curRep] = new Peak(reporterIonCandidates[i].Position);
+                curMatching[curRep] = new Peak(reporterIonCandidates[i]);
                 //when theres a complete matching calculate error between each distance
                 if (curRep == theoreticalReporterDistances.Count)
                 {

@@ -74,6 +74,18 @@ namespace RecalibrationLibrary.Tests
         }
 
         [Fact]
+        public void ReporterRecalibration_ShiftsEveryPeakByIntensityWeightedOffset()
+        {
+            List<Peak> peaks = ReporterSpectrum();
+
+            MS2Recalibration.PerformLinearRecalibration(peaks, Reporters, 0.01, false);
+
+            // offsets weighted by intensities 1000, 800, 900, 700: 0.0019979706
+            Assert.Equal(126.1277020294, peaks[1].Position, 9);
+            Assert.Equal(299.9980020294, peaks[6].Position, 9);
+        }
+
+        [Fact]
         public void ReporterRecalibration_LeavesPeaksWhenReporterIsMissing()
         {
             List<Peak> peaks = ReporterSpectrum();
