@@ -486,6 +486,11 @@ namespace RecalibrationLibrary
                         }
                     }
 
+                    if (useWeighting)
+                    {
+                        // each difference keeps its own intensity when the differences are sorted
+                        intensities = posDiffs.Zip(intensities).OrderBy(pair => pair.First).Select(pair => pair.Second).ToList();
+                    }
                     posDiffs.Sort();
 
                     if (!useWeighting)
@@ -496,8 +501,8 @@ namespace RecalibrationLibrary
                     }
                     else
                     {
-                        // Intensities are accumulated in the order they were collected until the
-                        // running sum reaches half the total, and the sorted difference at that
+                        // Intensities are accumulated in the order of the sorted differences until
+                        // the running sum reaches half the total, and the sorted difference at that
                         // count is taken; intensities 100, 300, 200 (total 600) stop after two
                         // entries and give posDiffs[1].
                         double cumulatedIntensity = 0;

@@ -115,6 +115,7 @@ namespace RecalibrationLibrary.Tests
         [InlineData(MS2RecalibrationMethod.CONSTANT_SHIFT_AVERAGE, false, 0.004 / 3)]
         [InlineData(MS2RecalibrationMethod.CONSTANT_SHIFT_AVERAGE, true, 49.9 / 10200)]
         [InlineData(MS2RecalibrationMethod.CONSTANT_SHIFT_MEDIAN, false, 0.002)]
+        [InlineData(MS2RecalibrationMethod.CONSTANT_SHIFT_MEDIAN, true, 0.005)]
         [InlineData(MS2RecalibrationMethod.NONE, true, 0)]
         public void SequenceRecalibration_ShiftsEveryPeakBySequenceOffset(MS2RecalibrationMethod method, bool useWeighting, double shift)
         {
