@@ -19,12 +19,12 @@ namespace RecalibrationLibrary
         }
 
         /// <summary>
-        /// m/z value of the fragment for a given charge; charge states
-        /// are not supported, so -1 is returned
+        /// m/z value of the fragment for a given charge: Mass is singly protonated,
+        /// so (Mass + (charge - 1)·proton)/charge; charge 1 gives Mass itself
         /// </summary>
         public double getMassForChargeState(short charge)
         {
-            return -1;
+            return ((this.Mass + ((double) charge - 1) * Utils.Proton) / ((double) charge));
         }
 
     }

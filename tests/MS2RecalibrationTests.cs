@@ -180,5 +180,14 @@ namespace RecalibrationLibrary.Tests
             Assert.Equal(227.102633, ions[2].Mass, 6);
             Assert.Equal(147.112804, ions[3].Mass, 6);
         }
+
+        [Fact]
+        public void GetMassForChargeState_GivesMZOfTheSinglyProtonatedFragment()
+        {
+            Fragment b2 = MS2Recalibration.generateBAndYIonsList("PEK")[2];
+
+            Assert.Equal(227.102633, b2.getMassForChargeState(1), 6);
+            Assert.Equal(114.054955, b2.getMassForChargeState(2), 6);
+        }
     }
 }
