@@ -51,6 +51,7 @@ namespace RecalibrationLibrary
         public PSM(PSM psm) : base(psm.SpectrumID, psm.PrecursorMZ, psm.Charge)
         {
             // The theoretical m/z is copied, not recalculated.
+            this.Sequence = psm.Sequence;
             this.TheoreticalPeptideMass = psm.TheoreticalPeptideMass;
             this.Score = psm.Score;
             this.TheoreticalPrecursorMZ = psm.TheoreticalPrecursorMZ;

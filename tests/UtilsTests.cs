@@ -64,7 +64,12 @@ namespace RecalibrationLibrary.Tests
         [Fact]
         public void PSM_TheoreticalMZAddsOneProtonPerCharge()
         {
-            Assert.Equal(501.007276, new PSM(0, 500, 2, "PEPTIDEK", 1000, 10).TheoreticalPrecursorMZ, 9);
+            PSM psm = new PSM(0, 500, 2, "PEPTIDEK", 1000, 10);
+            Assert.Equal(501.007276, psm.TheoreticalPrecursorMZ, 9);
+            // a copy keeps the peptide and its theoretical m/z
+            PSM copy = new PSM(psm);
+            Assert.Equal("PEPTIDEK", copy.Sequence);
+            Assert.Equal(501.007276, copy.TheoreticalPrecursorMZ, 9);
         }
     }
 }
