@@ -359,7 +359,7 @@ namespace RecalibrationLibrary
             peaks.Reverse();
 
             //find maximum position in peak list
-            double maximumPositionInSpectrum = double.MinValue;
+            double maximumPositionInSpectrum = 0;
             // The highest m/z fixes how many 100-wide buckets are needed.
             for (int i = 0; i < peaks.Count; i++)
             {
