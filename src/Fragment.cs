@@ -24,7 +24,7 @@ namespace RecalibrationLibrary
         /// </summary>
         public double getMassForChargeState(short charge)
         {
-            return ((this.Mass + ((double) charge - 1) * Utils.Proton) / ((double) charge));
+            return (this.Mass + (charge - 1) * Utils.Proton) / charge;
         }
 
     }

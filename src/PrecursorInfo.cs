@@ -4,8 +4,6 @@
  * at construction. MS1Recalibration fits and corrects PrecursorMZ through these classes, and
  * Utils.findConfidentPSMs filters on Score.
  */
-using RecalibrationLibrary;
-
 namespace RecalibrationLibrary
 {
     public class PrecursorInfo
@@ -62,7 +60,7 @@ namespace RecalibrationLibrary
             // (M + z·proton)/z: mass 1000 at charge 2 gives 501.007276. Charge 0 divides a double
             // by zero, giving infinity or NaN rather than an exception, and later changes to mass
             // or charge need this method called again.
-            this.TheoreticalPrecursorMZ= ((this.TheoreticalPeptideMass + ((double) this.Charge) * Utils.Proton) / ((double) this.Charge));
+            this.TheoreticalPrecursorMZ= (this.TheoreticalPeptideMass + this.Charge * Utils.Proton) / this.Charge;
         }
 
     }

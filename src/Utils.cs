@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using RecalibrationLibrary;
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 
